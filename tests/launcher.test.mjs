@@ -74,13 +74,23 @@ async function servicesInRange() {
 
 // A running copy on port 5340: a package's own server.mjs, or inline node that answers like an older build.
 async function startOldCopy(args) {
-  const old = spawn(process.execPath, [...args], { stdio: 'ignore' });
+  const old = spawn(process.execPath, args, { stdio: 'ignore' });
   started.push(old.pid);
   for (let i = 0; i < 50 && !(await health(5340)); i++) await new Promise((r) => setTimeout(r, 100));
   return old;
 }
 
 const alive = (pid) => { try { process.kill(pid, 0); return true; } catch { return false; } };
+
+// Answers OK to the running-copy box: the old copy is gone, and this build answers on its port.
+async function assertReplacedOnOk(old) {
+  const copy = makeCopy('new-build');
+  await launch(copy, 'Return');
+  assert.notEqual(old.exitCode ?? old.signalCode, null);
+  const services = await servicesInRange();
+  assert.deepEqual(services.map((s) => [s.port, s.buildId]), [[5340, 'new-build']]);
+  assert.deepEqual(copy.opened(), ['http://127.0.0.1:5340/']);
+}
 
 test('starting the tool runs its service on a free port and opens it in the browser', async () => {
   const copy = makeCopy('start-test');
@@ -106,12 +116,7 @@ test('a package that is not this tool is refused with an error box', async () =>
 
 test('OK replaces a running copy with this build on its port', async () => {
   const old = await startOldCopy([join(makeCopy('old-build').app, 'server.mjs'), '--port=5340']);
-  const copy = makeCopy('new-build');
-  await launch(copy, 'Return');
-  assert.notEqual(old.exitCode ?? old.signalCode, null);
-  const services = await servicesInRange();
-  assert.deepEqual(services.map((s) => [s.port, s.buildId]), [[5340, 'new-build']]);
-  assert.deepEqual(copy.opened(), ['http://127.0.0.1:5340/']);
+  await assertReplacedOnOk(old);
 });
 
 test('Cancel keeps the running copy and opens nothing', async () => {
@@ -126,10 +131,5 @@ test('Cancel keeps the running copy and opens nothing', async () => {
 test('an older copy with no processId in its health body is found through netstat and replaced', async () => {
   const old = await startOldCopy(['-e', `require('http').createServer((req, res) =>
     res.end('{"service":"hanmi-local-quote-tool"}')).listen(5340, '127.0.0.1')`]);
-  const copy = makeCopy('new-build');
-  await launch(copy, 'Return');
-  assert.notEqual(old.exitCode ?? old.signalCode, null);
-  const services = await servicesInRange();
-  assert.deepEqual(services.map((s) => [s.port, s.buildId]), [[5340, 'new-build']]);
-  assert.deepEqual(copy.opened(), ['http://127.0.0.1:5340/']);
+  await assertReplacedOnOk(old);
 });
