@@ -1,5 +1,4 @@
 // The local service that HanmiQuoteMaintenanceTool.exe starts: /api/health and the tool's page, on 127.0.0.1.
-// It writes nothing to stdout or stderr: the launcher redirects both, never reads them, and exits before it.
 import { createServer } from 'node:http';
 import { existsSync, readFileSync } from 'node:fs';
 import { fileURLToPath } from 'node:url';

@@ -106,6 +106,14 @@ test('starting the tool runs its service on a free port and opens it in the brow
   assert.deepEqual(copy.opened(), [`http://127.0.0.1:${service.port}/`]);
 });
 
+test('a service that writes to its output keeps running after the launcher exits', async () => {
+  const copy = makeCopy('logging');
+  appendFileSync(join(copy.app, 'server.mjs'), "setInterval(() => console.log('up'), 100);\n");
+  await launch(copy);
+  await new Promise((r) => setTimeout(r, 500));
+  assert.deepEqual((await servicesInRange()).map((s) => s.buildId), ['logging']);
+});
+
 test('a package that is not this tool is refused with an error box', async () => {
   const copy = makeCopy('refused');
   appendFileSync(join(copy.app, 'public', 'index.html'), '<p>跨境美妆待定价表</p>\n');
